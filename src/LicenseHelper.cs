@@ -5,8 +5,8 @@ namespace SELDEREL.License
 {
     public static class LicenseHelper
     {
-        private const string RSAPublicKey = "<RSA_PUBLIC_KEY_XML>";
-        private const string RSAPrivateKey = "<RSA_PRIVATE_KEY_XML>";
+        private const string RSAPublicKey = "<RSAKeyValue><Modulus>hzP4VZIfgmDgoslVj+TaCtz2KDpDGza5lpr1NV85nQJOcKrb67khC7JoThpGjfxuKZ7QlYBcCNgIT3OQFKGojq5selFDFlDWnOUMCRmbtXL5rpZALcR1tpAlMA6GBxGTtTKtkGsPXgGm8yvNrN7IeNNxhOM4Z89uZNY6lLOh5Vs=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private const string RSAPrivateKey = "<RSAKeyValue><Modulus>hzP4VZIfgmDgoslVj+TaCtz2KDpDGza5lpr1NV85nQJOcKrb67khC7JoThpGjfxuKZ7QlYBcCNgIT3OQFKGojq5selFDFlDWnOUMCRmbtXL5rpZALcR1tpAlMA6GBxGTtTKtkGsPXgGm8yvNrN7IeNNxhOM4Z89uZNY6lLOh5Vs=</Modulus><Exponent>AQAB</Exponent><P>72MJGoH/mK0XEq0Ri29vyIKYgjwcThuEc6xICu62e8Yn+VZnEzOK7njTRyPaq19XlQxednelYkI6zGOAVfCzBQ==</P><Q>kJX/INgmd0nXy4MS9I6jBF75NH8Gi4ruyJAUAKLMjrhgY2+apIdVnZLfLDkMh/AMP44f79cw79yj1pPsa2hk3w==</Q><DP>rl9bcD2laxcaKXZ7wy+nI01Nvf//Nj4BGykxSRVdQ4ex8oOnjWsMFm1YqQdK724BpAZggLbid1J69gq8nt036Q==</DP><DQ>FfVBvto01U74n+azHUMATOyjii50bwLVis4ey43t5QrpUJClerE29mxUymGLnqV9JrXN8d3Lh9IJa9AhSpqbHw==</DQ><InverseQ>kf/zu0oju06N8ge1GrfgdF6X4J/2H+crZrGmNuJjLcuG7kCmq2uYW74Yr7fMZAiWRJ1q0tD9htSh3lI6SwmFdA==</InverseQ><D>Dk8ZwTSt0Qafv5q/S3NVAEFSa/9+iqrICYBs4zEoz80msBXlIJV/QdWn5Fwzi2Nj5VPBj5D+LJFwj7gTT5usUwTPgwt+k67J/YkMTK1VWZlqg+PEGNuxA9cllQqbBj4Zp50b3KZuErkXrUnX5ZO4RNiTuUQPFC7G89UJDnk960E=</D></RSAKeyValue>";
         public static ProductInfoList CurrentProductInfo { get; set; }
 
         public delegate string LoadExternalLicenseFeatureHandler();
@@ -948,7 +948,7 @@ namespace SELDEREL.License
         ExRecallManager,
         [ProductSeed("<PRODUCT_SEED_SELFMANAGEMENT>", "selderelselfmanagement")]
         SelfManagment,
-        [ProductSeed("<PRODUCT_SEED_TOOL>", "tool")]
+        [ProductSeed("MB0RMpiCOZs8quABsWpAkjbqoWRv", "tool")]
         Tool,
     }
 }

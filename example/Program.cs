@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using SELDEREL.License;
 
 namespace SELDEREL.License.Example
 {

@@ -640,10 +640,8 @@ namespace SELDEREL.License
         #endregion
         #region 私有方法
 
-        private static MachineCode GenerateMachineCode(ProductInfoList productInfo, string _domainName, string _computerSid)
+        private static MachineCode GenerateMachineCode(ProductInfoList productInfo, string domainName, string computerSid)
         {
-            string domainName = _domainName;
-            string computerSid = _computerSid;
             if (string.IsNullOrEmpty(domainName) || string.IsNullOrEmpty(computerSid))
             {
                 return new MachineCode(domainName, computerSid, "");

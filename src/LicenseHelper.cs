@@ -729,7 +729,6 @@ namespace SELDEREL.License
             {
                 throw new System.Exception("没有权限调用生成授权码的API接口");
             }
-            MachineCode machineInfo = new MachineCode(domainName, computerSid, productInfo.ToString());
             string signatureCode = domainName + "|" + computerSid + "|" + productInfo.ToString() + "|" + limitCount.ToString() + "|" + expireDateTime.ToString();
             object[] arr;
             arr = typeof(ProductInfoList).GetField(productInfo.ToString()).GetCustomAttributes(typeof(ProductSeedAttribute), false);

@@ -264,7 +264,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptExDrivePlusLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.ExDrivePlus);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.ExDrivePlus);
         }
         /// <summary>
         /// 解析授权的密文
@@ -272,7 +272,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptLyncMPLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.LyncMP);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.LyncMP);
         }
         /// <summary>
         /// 解析授权的密文
@@ -280,7 +280,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptMeetingPlusLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.MeetingPlus);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.MeetingPlus);
         }
         /// <summary>
         /// 解析授权的密文
@@ -288,7 +288,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptOfflineMessageLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.OfflineMessage);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.OfflineMessage);
         }
         /// <summary>
         /// 解析授权的密文
@@ -296,7 +296,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptMailAppLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.MailApp);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.MailApp);
         }
         /// <summary>
         /// 解析授权的密文
@@ -304,7 +304,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptExRecallLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.ExRecall);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.ExRecall);
         }
         /// <summary>
         /// 解析授权的密文
@@ -312,7 +312,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptExRecallManagerLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.ExRecallManager);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.ExRecallManager);
         }
         /// <summary>
         /// 解析授权的密文
@@ -320,7 +320,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptSelfManagmentLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.SelfManagment);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.SelfManagment);
         }
         /// <summary>
         /// 解析授权的密文
@@ -328,7 +328,7 @@ namespace SELDEREL.License
         /// </summary>
         public static LicenseCode DecryptToolLicenseCode(string licenseCode)
         {
-            return DescriptLicenseCode(licenseCode, ProductInfoList.Tool);
+            return DecryptLicenseCode(licenseCode, ProductInfoList.Tool);
         }
         #endregion
         #region 授权码相关处理
@@ -763,7 +763,7 @@ namespace SELDEREL.License
             else return string.Empty;
         }
 
-        private static LicenseCode DescriptLicenseCode(string licenseCode, ProductInfoList productInfo)
+        private static LicenseCode DecryptLicenseCode(string licenseCode, ProductInfoList productInfo)
         {
             object[] arr;
             arr = typeof(ProductInfoList).GetField(productInfo.ToString()).GetCustomAttributes(typeof(ProductSeedAttribute), false);

@@ -676,8 +676,8 @@ namespace SELDEREL.License
                     byte[] PlainText = System.Text.Encoding.UTF8.GetBytes(SignatureCode);//获取待加密的明文
                     byte[] Cryptograph = RSA.Encrypt(PlainText, false);//使用RSA公钥进行加密
                     string RSACode = Convert.ToBase64String(Cryptograph);
-                    string desCode = DESEncrypt(RSACode, listByte.ToArray());
-                    machineInfo.GenerateMachineCode(desCode);
+                    string rijndaelCode = RijndaelEncrypt(RSACode, listByte.ToArray());
+                    machineInfo.GenerateMachineCode(rijndaelCode);
                 }
                 #endregion
             }
@@ -705,7 +705,7 @@ namespace SELDEREL.License
                         break;
                     }
                 }
-                string decrySignCode = DESDecrypt(machineCode, listByte.ToArray());
+                string decrySignCode = RijndaelDecrypt(machineCode, listByte.ToArray());
 
                 #region 使用RSA解密
                 using (System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider())
@@ -755,8 +755,7 @@ namespace SELDEREL.License
                     byte[] PlainText = System.Text.Encoding.UTF8.GetBytes(signatureCode);//获取待加密的明文
                     byte[] Cryptograph = RSA.Encrypt(PlainText, false);//使用RSA公钥进行加密
                     string RSACode = Convert.ToBase64String(Cryptograph);
-                    string desCode = DESEncrypt(RSACode, listByte.ToArray());
-                    return desCode;
+                    return RijndaelEncrypt(RSACode, listByte.ToArray());
                 }
                 #endregion
             }
@@ -782,7 +781,7 @@ namespace SELDEREL.License
                         break;
                     }
                 }
-                string decrySignCode = DESDecrypt(licenseCode, listByte.ToArray());
+                string decrySignCode = RijndaelDecrypt(licenseCode, listByte.ToArray());
 
                 #region 使用RSA解密
                 using (System.Security.Cryptography.RSACryptoServiceProvider RSA = new System.Security.Cryptography.RSACryptoServiceProvider())
@@ -801,8 +800,8 @@ namespace SELDEREL.License
         }
 
 
-        #region  DES加密与解密
-        private static string DESEncrypt(string strSource, byte[] key)
+        #region  Rijndael加密与解密
+        private static string RijndaelEncrypt(string strSource, byte[] key)
         {
             System.Security.Cryptography.SymmetricAlgorithm CryptoService = System.Security.Cryptography.Rijndael.Create();
             CryptoService.Key = key;
@@ -817,15 +816,15 @@ namespace SELDEREL.License
             return Convert.ToBase64String(ms.ToArray());
         }
 
-        private static string DESDecrypt(string strSource, byte[] key)
+        private static string RijndaelDecrypt(string strSource, byte[] key)
         {
             System.Security.Cryptography.SymmetricAlgorithm CryptoService = System.Security.Cryptography.Rijndael.Create();
             CryptoService.Key = key;
             CryptoService.Mode = System.Security.Cryptography.CipherMode.ECB;
             CryptoService.Padding = System.Security.Cryptography.PaddingMode.Zeros;
-            System.Security.Cryptography.ICryptoTransform desDecrypt = CryptoService.CreateDecryptor();
+            System.Security.Cryptography.ICryptoTransform decryptor = CryptoService.CreateDecryptor();
             byte[] strTemp = Convert.FromBase64String(strSource);
-            return System.Text.Encoding.Unicode.GetString(desDecrypt.TransformFinalBlock(strTemp, 0, strTemp.Length)).Replace("\0", "");
+            return System.Text.Encoding.Unicode.GetString(decryptor.TransformFinalBlock(strTemp, 0, strTemp.Length)).Replace("\0", "");
         }
         #endregion
 
